@@ -84,7 +84,7 @@ internal static unsafe class Module1
     {
         try
         {
-            using (XmlWriter writer = XmlWriter.Create("pcie_configuration.xml", new XmlWriterSettings { Indent = true }))
+            using (XmlWriter writer = XmlWriter.Create("pcie_configuration.xml"))
             {
                 writer.WriteStartElement("PcieConfiguration");
                 foreach (Diagnostic.SimulatedDevice device in Diagnostic.SimulatedBus.Devices)
