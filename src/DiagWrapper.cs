@@ -60,6 +60,7 @@ namespace PcieDiag
         private unsafe void ReleaseResources()
         {
             global::Module1.delete(PcieTest);
+            PcieTest = null;
             Mutex mutex = mut;
             if (mutex != null)
             {

@@ -30,6 +30,14 @@ namespace PcieDiag.Tests
         }
 
         [Fact]
+        public void DisposeTwiceFreesTheEventOnce()
+        {
+            DiagWrapper wrapper = new DiagWrapper();
+            wrapper.Dispose();
+            wrapper.Dispose();
+        }
+
+        [Fact]
         public void PassingRunReportsProgressAndSuccess()
         {
             FillBus(new SimulatedDevice("Name1", "MNEM1", true), new SimulatedDevice("Name2", "MNEM2", true));
