@@ -28,13 +28,13 @@ namespace PcieDiag
         {
             // The native object is allocated and then constructed in two steps. If the constructor
             // throws, the raw allocation is freed here before rethrowing, so nothing leaks.
-            PcieTest = (Diagnostic.TestEvent*)(void*)global::Module1.@new(1UL);
+            PcieTest = (Diagnostic.TestEvent*)(void*)global::NativeDiag.@new(1UL);
             Diagnostic.TestEvent* result;
             try
             {
                 if (PcieTest != null)
                 {
-                    result = global::Module1.ConstructTestEvent(PcieTest);
+                    result = global::NativeDiag.ConstructTestEvent(PcieTest);
                 }
                 else
                 {
@@ -43,7 +43,7 @@ namespace PcieDiag
             }
             catch
             {
-                global::Module1.delete(PcieTest);
+                global::NativeDiag.delete(PcieTest);
                 throw;
             }
             // If allocation returned null, PcieTest stays null and the later native calls receive
@@ -59,7 +59,7 @@ namespace PcieDiag
 
         private unsafe void ReleaseResources()
         {
-            global::Module1.delete(PcieTest);
+            global::NativeDiag.delete(PcieTest);
             PcieTest = null;
             Mutex mutex = mut;
             if (mutex != null)
@@ -76,7 +76,7 @@ namespace PcieDiag
             bool flag = false;
             // Clears the shared cancel flag before each run. Without this, a cancel from an
             // earlier run would abort this one at the next check.
-            Module1._cancel = false;
+            NativeDiag._cancel = false;
             _testId = testId;
             _devId = devId;
             // A new list per run, so GetResultList only reports the most recent call.
@@ -125,7 +125,7 @@ namespace PcieDiag
                 Callback.TestKey = "idiag.pci.test";
                 RunTestcb(Callback);
             }
-            if (Module1._cancel)
+            if (NativeDiag._cancel)
             {
                 Marshal.FreeHGlobal(intPtr);
                 TestResults = "PCIe Test Canceled";
@@ -140,7 +140,7 @@ namespace PcieDiag
             {
                 // The two zero arguments are passed exactly as they stand. A nonzero native result
                 // counts as a pass.
-                flag = global::Module1.RunTestEvent(PcieTest, testId, 0L, 0L) != 0;
+                flag = global::NativeDiag.RunTestEvent(PcieTest, testId, 0L, 0L) != 0;
             }
             catch (Exception ex)
             {
@@ -164,7 +164,7 @@ namespace PcieDiag
             Marshal.FreeHGlobal(intPtr);
             // A cancel that arrives during the native run overrides its outcome, returns false,
             // and sends no end callback.
-            if (Module1._cancel)
+            if (NativeDiag._cancel)
             {
                 TestResults = "PCIe Test Canceled";
                 Tuple<int, string, string, string, STATUSCODE> item7 = new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0005", "Pcie - testing Canceled", STATUSCODE.STATUSCODE_CANCELLED);
@@ -222,7 +222,7 @@ namespace PcieDiag
             {
                 // The native call is expected to produce the XML file read below. When it reports
                 // failure, an empty string is returned.
-                flag = global::Module1.GetTestEventConfiguration(PcieTest) != 0;
+                flag = global::NativeDiag.GetTestEventConfiguration(PcieTest) != 0;
             }
             catch (Exception ex)
             {
@@ -273,9 +273,9 @@ namespace PcieDiag
 
         public unsafe void SetCancelFlag([MarshalAs(UnmanagedType.U1)] bool cancel)
         {
-            // Passes cancel to the native event. This does not set Module1._cancel, which RunTest
+            // Passes cancel to the native event. This does not set NativeDiag._cancel, which RunTest
             // checks itself.
-            global::Module1.SetTestEventCancelFlag(PcieTest, cancel);
+            global::NativeDiag.SetTestEventCancelFlag(PcieTest, cancel);
             GC.KeepAlive(this);
         }
 

@@ -36,7 +36,7 @@ namespace Diagnostic
     }
 }
 
-internal static unsafe class Module1
+internal static unsafe class NativeDiag
 {
     // The native library's one cancel flag.
     public static bool _cancel;
