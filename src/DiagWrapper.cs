@@ -73,7 +73,7 @@ namespace PcieDiag
         public unsafe bool RunTest(int testId, string devId, RunTestCallback RunTestcb)
         {
             TestResults = "";
-            bool flag = false;
+            bool passed = false;
             // Clears the shared cancel flag before each run. Without this, a cancel from an
             // earlier run would abort this one at the next check.
             NativeDiag._cancel = false;
@@ -111,7 +111,7 @@ namespace PcieDiag
             }
             // The ANSI copy of devId must be freed on every later exit path. Each return below
             // frees it first.
-            IntPtr intPtr = Marshal.StringToHGlobalAnsi(devId);
+            IntPtr ansiDevId = Marshal.StringToHGlobalAnsi(devId);
             if (RunTestcb != null)
             {
                 // The start callback reports 0 percent. A caller that sets the cancel flag from
@@ -127,7 +127,7 @@ namespace PcieDiag
             }
             if (NativeDiag._cancel)
             {
-                Marshal.FreeHGlobal(intPtr);
+                Marshal.FreeHGlobal(ansiDevId);
                 TestResults = "PCIe Test Canceled";
                 Tuple<int, string, string, string, STATUSCODE> item = new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0005", "Pcie - testing Canceled", STATUSCODE.STATUSCODE_CANCELLED);
                 TestResultList.Add(item);
@@ -140,13 +140,13 @@ namespace PcieDiag
             {
                 // The two zero arguments are passed exactly as they stand. A nonzero native result
                 // counts as a pass.
-                flag = global::NativeDiag.RunTestEvent(PcieTest, testId, 0L, 0L) != 0;
+                passed = global::NativeDiag.RunTestEvent(PcieTest, testId, 0L, 0L) != 0;
             }
             catch (Exception ex)
             {
                 mut.ReleaseMutex();
                 Console.WriteLine(ex.Message);
-                Marshal.FreeHGlobal(intPtr);
+                Marshal.FreeHGlobal(ansiDevId);
                 TestResults = "Pcie Test Failed";
                 if (RunTestcb != null)
                 {
@@ -158,10 +158,10 @@ namespace PcieDiag
                 // completion once the start was reported.
                 Tuple<int, string, string, string, STATUSCODE> item8 = new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0702", "Pcie - testing Exception", STATUSCODE.STATUSCODE_FAIL);
                 TestResultList.Add(item8);
-                return flag;
+                return passed;
             }
             mut.ReleaseMutex();
-            Marshal.FreeHGlobal(intPtr);
+            Marshal.FreeHGlobal(ansiDevId);
             // A cancel that arrives during the native run overrides its outcome, returns false,
             // and sends no end callback.
             if (NativeDiag._cancel)
@@ -172,7 +172,7 @@ namespace PcieDiag
                 GC.KeepAlive(this);
                 return false;
             }
-            if (flag)
+            if (passed)
             {
                 TestResults = "PCIe Test Passed";
                 Tuple<int, string, string, string, STATUSCODE> item6 = new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0700", "Pcie - testing success", STATUSCODE.STATUSCODE_PASS);
@@ -191,7 +191,7 @@ namespace PcieDiag
                 RunTestcb(Callback);
             }
             GC.KeepAlive(this);
-            return flag;
+            return passed;
         }
 
         /// <summary>
@@ -217,12 +217,12 @@ namespace PcieDiag
         {
             string output = "";
             mut.WaitOne();
-            bool flag = false;
+            bool written = false;
             try
             {
                 // The native call is expected to produce the XML file read below. When it reports
                 // failure, an empty string is returned.
-                flag = global::NativeDiag.GetTestEventConfiguration(PcieTest) != 0;
+                written = global::NativeDiag.GetTestEventConfiguration(PcieTest) != 0;
             }
             catch (Exception ex)
             {
@@ -232,15 +232,15 @@ namespace PcieDiag
             }
             mut.ReleaseMutex();
             StreamReader streamReader = null;
-            if (flag)
+            if (written)
             {
                 try
                 {
                     streamReader = File.OpenText("pcie_configuration.xml");
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    global::System.Console.WriteLine(ex2.Message);
+                    global::System.Console.WriteLine(ex.Message);
                     GC.KeepAlive(this);
                     return output;
                 }
@@ -250,21 +250,21 @@ namespace PcieDiag
                 // Clearing the resolver stops the parser from fetching external entities or DTDs.
                 xmlDocument.XmlResolver = null;
                 xmlDocument.LoadXml(xmlString);
-                XmlNodeList elementsByTagName = xmlDocument.GetElementsByTagName("Device");
-                int num3 = 0;
-                if (num3 < elementsByTagName.Count)
+                XmlNodeList deviceNodes = xmlDocument.GetElementsByTagName("Device");
+                int index = 0;
+                if (index < deviceNodes.Count)
                 {
                     do
                     {
                         // Each device becomes one line, for example "Name,Mnem,PCIe\n". If a
                         // device lacks DeviceName or DeviceMnemonic, SelectSingleNode returns null
                         // and this line throws.
-                        output = output + elementsByTagName[num3].SelectSingleNode("DeviceName").InnerText + ",";
-                        output = output + elementsByTagName[num3].SelectSingleNode("DeviceMnemonic").InnerText + ",";
+                        output = output + deviceNodes[index].SelectSingleNode("DeviceName").InnerText + ",";
+                        output = output + deviceNodes[index].SelectSingleNode("DeviceMnemonic").InnerText + ",";
                         output = output + "PCIe" + "\n";
-                        num3++;
+                        index++;
                     }
-                    while (num3 < elementsByTagName.Count);
+                    while (index < deviceNodes.Count);
                 }
             }
             GC.KeepAlive(this);
