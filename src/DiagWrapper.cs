@@ -28,7 +28,7 @@ namespace PcieDiag
         {
             // The native object is allocated and then constructed in two steps. If the constructor
             // throws, the raw allocation is freed here before rethrowing, so nothing leaks.
-            PcieTest = (Diagnostic.TestEvent*)(void*)global::NativeDiag.@new(1UL);
+            PcieTest = (Diagnostic.TestEvent*)global::NativeDiag.@new(1UL);
             Diagnostic.TestEvent* result;
             try
             {
@@ -61,10 +61,9 @@ namespace PcieDiag
         {
             global::NativeDiag.delete(PcieTest);
             PcieTest = null;
-            Mutex mutex = mut;
-            if (mutex != null)
+            if (mut != null)
             {
-                ((IDisposable)mutex).Dispose();
+                mut.Dispose();
             }
             GC.KeepAlive(this);
         }
@@ -90,20 +89,17 @@ namespace PcieDiag
                     break;
                 default:
                     {
-                        Tuple<int, string, string, string, STATUSCODE> item4 = new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0006", "Pcie - Invalid test Id.", STATUSCODE.STATUSCODE_FAIL);
-                        TestResultList.Add(item4);
+                        TestResultList.Add(new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0006", "Pcie - Invalid test Id.", STATUSCODE.STATUSCODE_FAIL));
                         break;
                     }
             }
             if (devId == null)
             {
-                Tuple<int, string, string, string, STATUSCODE> item3 = new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0007", "Pcie - Invalid device Id.", STATUSCODE.STATUSCODE_FAIL);
-                TestResultList.Add(item3);
+                TestResultList.Add(new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0007", "Pcie - Invalid device Id.", STATUSCODE.STATUSCODE_FAIL));
             }
             if (devId == "")
             {
-                Tuple<int, string, string, string, STATUSCODE> item2 = new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0008", "Pcie - Invalid device Id.", STATUSCODE.STATUSCODE_FAIL);
-                TestResultList.Add(item2);
+                TestResultList.Add(new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0008", "Pcie - Invalid device Id.", STATUSCODE.STATUSCODE_FAIL));
             }
             if (TestResultList.Count != 0)
             {
@@ -116,8 +112,8 @@ namespace PcieDiag
             {
                 // The start callback reports 0 percent. A caller that sets the cancel flag from
                 // inside this callback stops the run before the native test begins.
-                CallbackData callbackData = (Callback = new CallbackData());
-                callbackData.PercentageComplete = 0;
+                Callback = new CallbackData();
+                Callback.PercentageComplete = 0;
                 Callback.TestStartTime = DateTime.UtcNow;
                 Callback.DevId = devId;
                 Callback.TestId = testId;
@@ -129,8 +125,7 @@ namespace PcieDiag
             {
                 Marshal.FreeHGlobal(ansiDevId);
                 TestResults = "PCIe Test Canceled";
-                Tuple<int, string, string, string, STATUSCODE> item = new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0005", "Pcie - testing Canceled", STATUSCODE.STATUSCODE_CANCELLED);
-                TestResultList.Add(item);
+                TestResultList.Add(new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0005", "Pcie - testing Canceled", STATUSCODE.STATUSCODE_CANCELLED));
                 return false;
             }
             // Held only around the native call. The catch path releases it itself before
@@ -156,8 +151,7 @@ namespace PcieDiag
                 }
                 // An exception still sends the 100 percent end callback, so callers always see
                 // completion once the start was reported.
-                Tuple<int, string, string, string, STATUSCODE> item8 = new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0702", "Pcie - testing Exception", STATUSCODE.STATUSCODE_FAIL);
-                TestResultList.Add(item8);
+                TestResultList.Add(new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0702", "Pcie - testing Exception", STATUSCODE.STATUSCODE_FAIL));
                 return passed;
             }
             mut.ReleaseMutex();
@@ -167,22 +161,19 @@ namespace PcieDiag
             if (NativeDiag._cancel)
             {
                 TestResults = "PCIe Test Canceled";
-                Tuple<int, string, string, string, STATUSCODE> item7 = new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0005", "Pcie - testing Canceled", STATUSCODE.STATUSCODE_CANCELLED);
-                TestResultList.Add(item7);
+                TestResultList.Add(new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0005", "Pcie - testing Canceled", STATUSCODE.STATUSCODE_CANCELLED));
                 GC.KeepAlive(this);
                 return false;
             }
             if (passed)
             {
                 TestResults = "PCIe Test Passed";
-                Tuple<int, string, string, string, STATUSCODE> item6 = new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0700", "Pcie - testing success", STATUSCODE.STATUSCODE_PASS);
-                TestResultList.Add(item6);
+                TestResultList.Add(new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0700", "Pcie - testing success", STATUSCODE.STATUSCODE_PASS));
             }
             else
             {
                 TestResults = "PCIe Test Failed";
-                Tuple<int, string, string, string, STATUSCODE> item5 = new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0701", "Pcie - testing fail", STATUSCODE.STATUSCODE_FAIL);
-                TestResultList.Add(item5);
+                TestResultList.Add(new Tuple<int, string, string, string, STATUSCODE>(testId, devId, "D0701", "Pcie - testing fail", STATUSCODE.STATUSCODE_FAIL));
             }
             if (RunTestcb != null)
             {
@@ -240,7 +231,7 @@ namespace PcieDiag
                 }
                 catch (Exception ex)
                 {
-                    global::System.Console.WriteLine(ex.Message);
+                    Console.WriteLine(ex.Message);
                     GC.KeepAlive(this);
                     return output;
                 }
